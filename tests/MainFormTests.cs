@@ -144,5 +144,35 @@ namespace Dcalc.Tests
 				Assert.Equal("Dcalc is a multilingual application that calculates the average driving time", boxes[0][1]);
 			});
 		}
+
+		[Fact]
+		public void LangArgumentPicksGermanAndItsFormats()
+		{
+			SetCultures("en-US", "en-US");
+			RunMain(new[] { "-lang:de-DE" }, form =>
+			{
+				Assert.Equal("&Berechnen", Text(form, "calculateButton"));
+				Assert.Equal("Deutsch", Text(form, "currentLanguage"));
+				Assert.Equal("in Kilometern", Text(form, "distanceLabel"));
+				Assert.Equal("120", Text(form, "distanceText"));
+				Assert.Equal("100", Text(form, "speedText"));
+				Assert.Equal("500,00 €", Text(form, "speedingFine"));
+				var boxes = Boxes(form, ((Button)form.Controls.Find("calculateButton", true)[0]).PerformClick);
+				Assert.Equal("Fahrzeit", boxes[0][0]);
+				Assert.Contains("1 Stunden und 12 Minuten", boxes[0][1]);
+			});
+			// A neutral culture changes the language only.
+			SetCultures("en-US", "en-US");
+			RunMain(new[] { "-lang:de" }, form =>
+			{
+				Assert.Equal("Deutsch", Text(form, "currentLanguage"));
+				Assert.Equal("$500.00", Text(form, "speedingFine"));
+			});
+			// A bare -lang: keeps the UI culture; without the argument the UI follows the culture.
+			SetCultures("de-DE", "en-US");
+			RunMain(new[] { "-lang:" }, form => Assert.Equal("English", Text(form, "currentLanguage")));
+			SetCultures("de-DE", "en-US");
+			RunMain(new string[0], form => Assert.Equal("Deutsch", Text(form, "currentLanguage")));
+		}
 	}
 }
