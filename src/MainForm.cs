@@ -578,8 +578,16 @@ namespace Dcalc
 						// default instead of being set below.
 						if (s != "") // set culture
 						{
-							// An unknown culture name throws here, before any form exists.
-							CultureInfo ci = new CultureInfo(s);
+							CultureInfo ci;
+							try
+							{
+								ci = new CultureInfo(s);
+							}
+							catch (CultureNotFoundException)
+							{
+								// An unknown culture name keeps the default culture, as a bare "-lang:" does.
+								break;
+							}
 							Thread.CurrentThread.CurrentUICulture = ci;
 							// A neutral culture changes only the UI language; number, currency and
 							// date formatting keep the system culture.
