@@ -23,7 +23,7 @@ namespace Dcalc
 		private System.Windows.Forms.GroupBox speedGroup;
 		private System.Windows.Forms.Label speedLabel;
 		private System.Windows.Forms.TextBox speedText;
-		private System.Windows.Forms.Label speedingFileLabel;
+		private System.Windows.Forms.Label speedingFineLabel;
 		private System.Windows.Forms.StatusBar statusBar;
 		private System.Windows.Forms.Label currentTimeLabel;
 		private System.Windows.Forms.Label currentLocaleLabel;
@@ -76,7 +76,7 @@ namespace Dcalc
 			speedGroup = new System.Windows.Forms.GroupBox();
 			speedLabel = new System.Windows.Forms.Label();
 			speedText = new System.Windows.Forms.TextBox();
-			speedingFileLabel = new System.Windows.Forms.Label();
+			speedingFineLabel = new System.Windows.Forms.Label();
 			currentTimeLabel = new System.Windows.Forms.Label();
 			currentLocaleLabel = new System.Windows.Forms.Label();
 			currentLanguageLabel = new System.Windows.Forms.Label();
@@ -306,28 +306,28 @@ namespace Dcalc
 			speedText.Visible = ((bool)(resources.GetObject("speedText.Visible")));
 			speedText.WordWrap = ((bool)(resources.GetObject("speedText.WordWrap")));
 			//
-			// speedingFileLabel
+			// speedingFineLabel
 			//
-			speedingFileLabel.AccessibleDescription = resources.GetString("speedingFileLabel.AccessibleDescription");
-			speedingFileLabel.AccessibleName = resources.GetString("speedingFileLabel.AccessibleName");
-			speedingFileLabel.Anchor = ((System.Windows.Forms.AnchorStyles)(resources.GetObject("speedingFileLabel.Anchor")));
-			speedingFileLabel.AutoSize = ((bool)(resources.GetObject("speedingFileLabel.AutoSize")));
-			speedingFileLabel.Dock = ((System.Windows.Forms.DockStyle)(resources.GetObject("speedingFileLabel.Dock")));
-			speedingFileLabel.Enabled = ((bool)(resources.GetObject("speedingFileLabel.Enabled")));
-			speedingFileLabel.Font = ((System.Drawing.Font)(resources.GetObject("speedingFileLabel.Font")));
-			speedingFileLabel.Image = ((System.Drawing.Image)(resources.GetObject("speedingFileLabel.Image")));
-			speedingFileLabel.ImageAlign = ((System.Drawing.ContentAlignment)(resources.GetObject("speedingFileLabel.ImageAlign")));
-			speedingFileLabel.ImageIndex = ((int)(resources.GetObject("speedingFileLabel.ImageIndex")));
-			speedingFileLabel.ImeMode = ((System.Windows.Forms.ImeMode)(resources.GetObject("speedingFileLabel.ImeMode")));
-			speedingFileLabel.Location = ((System.Drawing.Point)(resources.GetObject("speedingFileLabel.Location")));
-			speedingFileLabel.Name = "speedingFileLabel";
-			speedingFileLabel.RightToLeft = ((System.Windows.Forms.RightToLeft)(resources.GetObject("speedingFileLabel.RightToLeft")));
-			speedingFileLabel.Size = ((System.Drawing.Size)(resources.GetObject("speedingFileLabel.Size")));
-			speedingFileLabel.TabIndex = ((int)(resources.GetObject("speedingFileLabel.TabIndex")));
-			speedingFileLabel.Text = resources.GetString("speedingFileLabel.Text");
-			speedingFileLabel.TextAlign = ((System.Drawing.ContentAlignment)(resources.GetObject("speedingFileLabel.TextAlign")));
-			toolTip.SetToolTip(this.speedingFileLabel, resources.GetString("speedingFileLabel.ToolTip"));
-			speedingFileLabel.Visible = ((bool)(resources.GetObject("speedingFileLabel.Visible")));
+			speedingFineLabel.AccessibleDescription = resources.GetString("speedingFineLabel.AccessibleDescription");
+			speedingFineLabel.AccessibleName = resources.GetString("speedingFineLabel.AccessibleName");
+			speedingFineLabel.Anchor = ((System.Windows.Forms.AnchorStyles)(resources.GetObject("speedingFineLabel.Anchor")));
+			speedingFineLabel.AutoSize = ((bool)(resources.GetObject("speedingFineLabel.AutoSize")));
+			speedingFineLabel.Dock = ((System.Windows.Forms.DockStyle)(resources.GetObject("speedingFineLabel.Dock")));
+			speedingFineLabel.Enabled = ((bool)(resources.GetObject("speedingFineLabel.Enabled")));
+			speedingFineLabel.Font = ((System.Drawing.Font)(resources.GetObject("speedingFineLabel.Font")));
+			speedingFineLabel.Image = ((System.Drawing.Image)(resources.GetObject("speedingFineLabel.Image")));
+			speedingFineLabel.ImageAlign = ((System.Drawing.ContentAlignment)(resources.GetObject("speedingFineLabel.ImageAlign")));
+			speedingFineLabel.ImageIndex = ((int)(resources.GetObject("speedingFineLabel.ImageIndex")));
+			speedingFineLabel.ImeMode = ((System.Windows.Forms.ImeMode)(resources.GetObject("speedingFineLabel.ImeMode")));
+			speedingFineLabel.Location = ((System.Drawing.Point)(resources.GetObject("speedingFineLabel.Location")));
+			speedingFineLabel.Name = "speedingFineLabel";
+			speedingFineLabel.RightToLeft = ((System.Windows.Forms.RightToLeft)(resources.GetObject("speedingFineLabel.RightToLeft")));
+			speedingFineLabel.Size = ((System.Drawing.Size)(resources.GetObject("speedingFineLabel.Size")));
+			speedingFineLabel.TabIndex = ((int)(resources.GetObject("speedingFineLabel.TabIndex")));
+			speedingFineLabel.Text = resources.GetString("speedingFineLabel.Text");
+			speedingFineLabel.TextAlign = ((System.Drawing.ContentAlignment)(resources.GetObject("speedingFineLabel.TextAlign")));
+			toolTip.SetToolTip(this.speedingFineLabel, resources.GetString("speedingFineLabel.ToolTip"));
+			speedingFineLabel.Visible = ((bool)(resources.GetObject("speedingFineLabel.Visible")));
 			//
 			// currentTimeLabel
 			//
@@ -526,7 +526,7 @@ namespace Dcalc
 			Controls.Add(currentLanguageLabel);
 			Controls.Add(currentLocaleLabel);
 			Controls.Add(currentTimeLabel);
-			Controls.Add(speedingFileLabel);
+			Controls.Add(speedingFineLabel);
 			Controls.Add(statusBar);
 			Controls.Add(speedGroup);
 			Controls.Add(calculateButton);
