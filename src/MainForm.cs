@@ -617,10 +617,9 @@ namespace Dcalc
 			// Must run before any menu or button handler, since they all read rm.
 			rm = new System.Resources.ResourceManager("Dcalc.Resource", this.GetType().Assembly);
 
-			int sf = 500;
 			// The "C" format takes the currency symbol and layout from the thread's
 			// CurrentCulture, so only the symbol changes with locale, never the amount of 500.
-			speedingFine.Text = sf.ToString("C");
+			speedingFine.Text = 500.ToString("C");
 			currentTime.Text = DateTime.Now.ToString();
 			currentLocale.Text = CultureInfo.CurrentCulture.NativeName;
 			currentLanguage.Text = rm.GetString("Language");
